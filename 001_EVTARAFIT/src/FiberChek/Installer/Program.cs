@@ -214,5 +214,13 @@ namespace EVTARA.FIT.FiberChek.Installer {
          }
          return s.Trim();
       }
+
+      internal static bool IsNullOrWhiteSpace(this string s) {
+         return string.IsNullOrWhiteSpace(s);
+      }
+
+      internal static bool EqualsIgnoreCase(this string s, string other) {
+         return string.Equals(s, other, StringComparison.InvariantCultureIgnoreCase);
+      }
    }
 }

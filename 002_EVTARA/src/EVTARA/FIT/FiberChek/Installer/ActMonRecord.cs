@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -247,7 +248,7 @@ namespace EVTARA.FIT.FiberChek.Installer
                 // TLS 1.2 is set for the whole process before the request is created.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-				HttpWebRequest appInstallRequest = (HttpWebRequest)WebRequest.Create("https://ustats.example" + "/ustatssvc" + "?code=ACCESS_CODE_PLACEHOLDER" + "&cmd=record");
+				HttpWebRequest appInstallRequest = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["UStatsUrl"] + "/ustatssvc" + "?code=ACCESS_CODE_PLACEHOLDER" + "&cmd=record");
 
 				appInstallRequest.Method = "POST";
 				appInstallRequest.ContentType = "text/plain; charset=utf-8";
@@ -305,7 +306,7 @@ namespace EVTARA.FIT.FiberChek.Installer
 
 			try
 			{
-				HttpWebRequest appInstallRequest = (HttpWebRequest)WebRequest.Create("https://ustats.example" + "/ustatssvc"+ "?code=ACCESS_CODE_PLACEHOLDER" + "&cmd=record");
+				HttpWebRequest appInstallRequest = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["UStatsUrl"] + "/ustatssvc"+ "?code=ACCESS_CODE_PLACEHOLDER" + "&cmd=record");
 
 				appInstallRequest.Method = "POST";
 				appInstallRequest.ContentType = "text/plain; charset=utf-8";

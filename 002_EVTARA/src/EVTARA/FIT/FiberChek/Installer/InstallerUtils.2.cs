@@ -24,7 +24,7 @@ namespace EVTARA.FIT.FiberChek.Installer
 	[ProgId("EVTARA.FIT.FiberChek.Installer.InstallerUtils")]
 	[ComSourceInterfaces(typeof(IInstallerUtils))]
 	[ClassInterface(ClassInterfaceType.None)]
-	public class InstallerUtils
+	public class InstallerUtils : IInstallerUtils
 	{
 		#region Importing Win32 API's
 
