@@ -122,10 +122,11 @@ namespace EVTARA.FIT.FiberChek.Installer {
       }
 
       /// <summary>
-      /// True when both have the same size and modification time.
+      /// True when both have the same size and modification time; the times are compared to the
+      /// second, as copies and file systems may keep them less precisely.
       /// </summary>
       public static bool IsMatch(FileInfoX a, FileInfoX b) {
-         return a.Size == b.Size && a.LastWriteTimeUtc == b.LastWriteTimeUtc;
+         return a.Size == b.Size && Math.Abs((a.LastWriteTimeUtc - b.LastWriteTimeUtc).TotalSeconds) < 1;
       }
 
       /// <summary>

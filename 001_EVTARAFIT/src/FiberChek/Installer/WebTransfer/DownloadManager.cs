@@ -91,7 +91,7 @@ namespace EVTARA.FIT.FiberChek.Installer.WebTransfer {
 
          Status = TransferStatus.Completed;
          Log("Downloaded {0} files, {1} failed.", names.Count, failed);
-         _dispatcher.BeginInvoke(new Action(() => {
+         _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => {
             if (Completed != null) {
                Completed();
             }
