@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 
 namespace EVTARA.FIT.UStatsServer
 {
@@ -76,8 +77,8 @@ namespace EVTARA.FIT.UStatsServer
 					if (args.Length > 1)
 						File.AppendAllText(args[1], body + Environment.NewLine);
 				};
-				Console.WriteLine("Recording POST bodies at {0}; press Enter to stop.", prefix);
-				Console.ReadLine();
+				Console.WriteLine("Recording POST bodies at {0}; Ctrl+C stops.", prefix);
+				Thread.Sleep(Timeout.Infinite);
 			}
 		}
 	}
