@@ -53,11 +53,10 @@ namespace WebInstallerEngine.Tests {
          return method.Invoke(target, args);
       }
 
-      string Write(string relativePath, string content) {
+      void Write(string relativePath, string content) {
          string path = Path.Combine(_dir, relativePath);
          Directory.CreateDirectory(Path.GetDirectoryName(path));
          File.WriteAllText(path, content);
-         return path;
       }
 
       [Fact]
