@@ -235,7 +235,8 @@ namespace ActMonRecord.Tests
 			Assert.Equal(0, Run(_serverUrl, false, "-uninstallPatch", "-patchName", "P1"));
 			Assert.Equal(new[] { "", "P2" }, InstallerUtils.ReadIniFile(iniPath).Keys);
 
-			Assert.Equal(0, Run(_serverUrl, false, "-uninstallPatch", "-patchName", "P2"));
+			// an option given again in another case (here -dir) counts once
+			Assert.Equal(0, Run(_serverUrl, false, "-uninstallPatch", "-patchName", "P2", "-Dir", "."));
 			Assert.False(File.Exists(iniPath));
 		}
 	}

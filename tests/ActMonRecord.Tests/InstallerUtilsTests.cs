@@ -66,6 +66,11 @@ namespace ActMonRecord.Tests
 			Assert.True(reread.HasInstalledFeaturePack("C"));
 			Assert.False(reread.HasInstalledFeaturePack("c"));
 			Assert.Equal("A,C,D", InstallerUtils.GetInstalledFeaturePacks(_dir));
+
+			// a file that can't be read just now is not taken for an empty one, to be saved over
+			using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None))
+				Assert.ThrowsAny<IOException>(() => _utils.GetFCProConfig(path));
+			Assert.Equal("value", _utils.GetFCProConfig(path).GetProperty("Name"));
 		}
 
 		[Fact]

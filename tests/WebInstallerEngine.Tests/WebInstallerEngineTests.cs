@@ -78,6 +78,10 @@ namespace WebInstallerEngine.Tests {
          Assert.Equal(3, all.Count);
          Assert.Equal("Extra", all.Single(f => f.Name == "c.txt").Metadata.GetString("Component"));
          Assert.Empty(FileUtils.DetermineNeededFiles(Path.Combine(_dir, "core"), files));
+
+         // Main's parse: an option given again in another case keeps its last arguments
+         var options = CommandLineParser.CommandLineArgs.Parse(new[] { "genFileIndex", "-component", "Core", "-Component", "Extra" }, false, true);
+         Assert.Equal("Extra", options.GetOptionArg("component"));
       }
 
       // FileEngine's Filter and DeleteUnneededFiles can't be reached under Mono: loading FileEngine

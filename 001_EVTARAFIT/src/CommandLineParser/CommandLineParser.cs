@@ -116,7 +116,9 @@ namespace CommandLineParser {
 
 
          //Now get all options
-         Dictionary<string, List<string>> tmp_optionsMap = new Dictionary<string, List<string>>();
+         // The names compare as the final map compares them, so an option repeated in another
+         // case replaces its earlier entry too.
+         Dictionary<string, List<string>> tmp_optionsMap = ignoreCase ? new Dictionary<string, List<string>>(new CaseInsensitiveStringComparer()) : new Dictionary<string, List<string>>();
          // When no option is present the map stays empty, and the option-name dictionary below is
          // still created so lookups work.
          if (i < args.Length) {
@@ -152,8 +154,6 @@ namespace CommandLineParser {
             _optionsMap = new Dictionary<string, string[]>();
          }
          foreach (var keyValue in tmp_optionsMap) {
-            // With ignoreCase, options that differ only by case throw here because Add rejects a
-            // key already present under the comparer.
             _optionsMap.Add(keyValue.Key, keyValue.Value.ToArray());
          }
       }

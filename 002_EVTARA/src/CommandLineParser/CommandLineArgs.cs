@@ -84,7 +84,8 @@ namespace CommandLineParser
             // gets a and b.
             Params = paramsArgs.ToArray();
 
-            var optionsArgs = new Dictionary<string, List<string>>();
+            // Names compare as in _optionsMap, so with ignoreCase -F a -f b leaves F with only b.
+            var optionsArgs = ignoreCase ? new Dictionary<string, List<string>>(new CaseInsensitiveStringComparer()) : new Dictionary<string, List<string>>();
             if (i < args.Length)
             {
                 // Only the first character is removed, so --name is stored as -name.
@@ -120,8 +121,6 @@ namespace CommandLineParser
             }
             foreach (var item in optionsArgs)
             {
-                // optionsArgs itself is case-sensitive, so with ignoreCase set, -F and -f arrive
-                // as two keys and Add throws ArgumentException for the second.
                 _optionsMap.Add(item.Key, item.Value.ToArray());
             }
         }

@@ -92,7 +92,8 @@ namespace CommandLineParser
 			this.Params = paramsTemp.ToArray();
 
 			//collect command line options along with their options arguments
-			Dictionary<string, List<string>> optionsMapTemp = new Dictionary<string, List<string>>();
+			// The names compare as the final map compares them, so "-A x -a y" leaves a = ["y"].
+			Dictionary<string, List<string>> optionsMapTemp = ignoreCase ? new Dictionary<string, List<string>>(new CaseInsensitiveStringComparer()) : new Dictionary<string, List<string>>();
 			if (i < args.Length)
 			{
 				// Only the leading '-' or '/' is stripped, so "--x" is stored under "-x".
@@ -122,8 +123,6 @@ namespace CommandLineParser
 			else
 				_optionsMap = new Dictionary<string, string[]>();
 
-			// The temporary map always compares case-sensitively. With ignoreCase, "-A -a" makes
-			// Add throw ArgumentException.
 			foreach (KeyValuePair<string , List<string>> opt in optionsMapTemp)
 			{
 				_optionsMap.Add(opt.Key, opt.Value.ToArray());

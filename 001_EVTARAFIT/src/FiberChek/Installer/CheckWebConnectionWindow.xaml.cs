@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Net;
+using System.Security.Cryptography;
 using System.Threading;
 
 namespace EVTARA.FIT.FiberChek.Installer {
@@ -123,7 +124,7 @@ namespace EVTARA.FIT.FiberChek.Installer {
                }
 
                if (!string.IsNullOrWhiteSpace(pw)) {
-                  Environment.SetEnvironmentVariable("WebInstallerEngine\\Password", Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(pw)), EnvironmentVariableTarget.User);
+                  Environment.SetEnvironmentVariable("WebInstallerEngine\\Password", Convert.ToBase64String(ProtectedData.Protect(System.Text.Encoding.Unicode.GetBytes(pw), null, DataProtectionScope.CurrentUser)), EnvironmentVariableTarget.User);
                }
 
                return true;
@@ -221,6 +222,9 @@ namespace EVTARA.FIT.FiberChek.Installer {
                   else {
                      result = ConnectionResult.ProxyAuthenticationFailed;
                   }
+               }
+               if (e.Response != null) {
+                  e.Response.Close();
                }
             }
             catch {

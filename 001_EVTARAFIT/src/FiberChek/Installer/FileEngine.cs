@@ -6,7 +6,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -84,14 +86,24 @@ namespace EVTARA.FIT.FiberChek.Installer {
          // do our byte-ranging algo in the background
 
          IList<string> filesToDownload = null;
+         ExceptionDispatchInfo error = null;
 
          ThreadPool.QueueUserWorkItem(o => {
-            filesToDownload = DetermineNeededFiles();
+            try {
+               filesToDownload = DetermineNeededFiles();
+            }
+            catch (Exception err) {
+               // rethrown below on this thread, so it reaches Main's handler
+               error = ExceptionDispatchInfo.Capture(err);
+            }
 
             wait.Set();
          });
 
          wait.WaitOne();
+         if (error != null) {
+            error.Throw();
+         }
 
          if (filesToDownload.Count > 0) {
             DownloadFiles(filesToDownload);
@@ -208,7 +220,7 @@ namespace EVTARA.FIT.FiberChek.Installer {
                string username = Environment.GetEnvironmentVariable("WebInstallerEngine\\Username", System.EnvironmentVariableTarget.User);
                string pw = Environment.GetEnvironmentVariable("WebInstallerEngine\\Password", System.EnvironmentVariableTarget.User);
                if (!string.IsNullOrWhiteSpace(pw)) {
-                  pw = Encoding.Unicode.GetString(Convert.FromBase64String(pw));
+                  pw = Encoding.Unicode.GetString(ProtectedData.Unprotect(Convert.FromBase64String(pw), null, DataProtectionScope.CurrentUser));
                }
 
                proxy.Credentials = new NetworkCredential(username, pw);

@@ -130,7 +130,7 @@ namespace EVTARA.FIT.FiberChek.Installer {
             else {
                Trace.WriteLine(err);
             }
-            Environment.ExitCode = 1;
+            Environment.ExitCode = ExitCodes.UnknownError;
          }
       }
 

@@ -280,6 +280,9 @@ namespace EVTARA.FIT.FiberChek.Installer
 					Trace.WriteLine(exc.ToString());
 				}
 			}
+
+			if (appResponse != null)
+				appResponse.Close();
 		}
 
         static void ActMonRecordFeaturePackInstall(bool isInstall, bool uninstalledOldATT)
@@ -317,7 +320,7 @@ namespace EVTARA.FIT.FiberChek.Installer
 					wrtr.Write(appInstallMsg);
 				}
 
-				appInstallRequest.GetResponse();
+				appInstallRequest.GetResponse().Close();
 			}
 			catch(Exception exc)
 			{
@@ -509,8 +512,10 @@ namespace EVTARA.FIT.FiberChek.Installer
 
 					RegistryKey subKey = installsKey.OpenSubKey(keyName, false);
 					InstallInfo info = GetInstallInfo(subKey);
+					subKey.Close();
 					infos.Add(info);
 				}
+				installsKey.Close();
 			}
 
 			return infos;

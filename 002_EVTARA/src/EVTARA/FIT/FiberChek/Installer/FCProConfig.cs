@@ -36,7 +36,7 @@ namespace EVTARA.FIT.FiberChek.Installer
                 {
                     _xdoc = XDocument.Load(xdocPath);
                 }
-                catch
+                catch (XmlException)
                 {
                     _xdoc = null;
                 }

@@ -152,6 +152,7 @@ namespace EVTARA.FIT.FiberChek.Installer
 				catch
 				{
 				}
+				p.Dispose();
 			}
 			return null;
 		}
@@ -360,6 +361,7 @@ namespace EVTARA.FIT.FiberChek.Installer
 				// and the resulting exception is caught, returning false.
 				var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\EVTARA\FiberChekPRO");
 				var isInternalMachine = key.GetValue("IsInternalMachine");
+				key.Close();
 				// Only a DWORD greater than 0 counts. A string "1" does not.
 				if (isInternalMachine != null && isInternalMachine is Int32) 
 					rtnValue = ((Int32)isInternalMachine) > 0;

@@ -150,6 +150,7 @@ namespace EVTARA.FIT.FiberChek.Installer
                     }
                 }
                 catch { }
+                proc.Dispose();
             }
             return null;
         }

@@ -266,6 +266,9 @@ namespace EVTARA.FIT.FiberChek.Installer
                     Trace.WriteLine(exc.ToString());
                 }
             }
+
+            if (response != null)
+                response.Close();
         }
         
         /// <summary>
@@ -419,9 +422,11 @@ namespace EVTARA.FIT.FiberChek.Installer
                     {
                         RegistryKey subKey = installsKey.OpenSubKey(subKeyName);
                         InstallInfo info = GetInstallInfo(subKey);
+                        subKey.Close();
                         infos.Add(info);
                     }
                 }
+                installsKey.Close();
             }
 
             return infos;
