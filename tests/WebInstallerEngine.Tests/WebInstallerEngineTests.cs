@@ -14,7 +14,7 @@ using Xunit;
 
 namespace WebInstallerEngine.Tests {
 
-   // Program.Main needs WPF, which Mono lacks, so the jobs are entered at the methods Main hands them to.
+   // Program.Main needs WPF, which Mono lacks, so the commands are entered at the methods Main hands them to.
    public class WebInstallerEngineTests : IDisposable {
 
       readonly string _dir = Path.Combine(Path.GetTempPath(), "wie-" + Guid.NewGuid().ToString("N"));

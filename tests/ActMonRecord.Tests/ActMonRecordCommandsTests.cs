@@ -19,7 +19,7 @@ namespace ActMonRecord.Tests
 	/// "-dir ." (the parser takes a leading '/' for an option), with a registry of its own
 	/// (MONO_REGISTRY_PATH) and its config pointed at a stats server on this machine.
 	/// </summary>
-	public class ActMonRecordJobsTests : IDisposable
+	public class ActMonRecordCommandsTests : IDisposable
 	{
 		static readonly string[] Libraries = { "EVTARA.FIT.Analytics.dll", "EVTARA.FIT.SST.dll", "Newtonsoft.Json.dll" };
 
@@ -31,7 +31,7 @@ namespace ActMonRecord.Tests
 		string Reg { get { return Path.Combine(_root, "reg"); } }
 		string AppKey { get { return Path.Combine(Reg, "LocalMachine", "software", "evtara", "fiberchekpro"); } }
 
-		public ActMonRecordJobsTests()
+		public ActMonRecordCommandsTests()
 		{
 			Directory.CreateDirectory(Dir);
 			Directory.CreateDirectory(AppKey); // the installer creates the key
