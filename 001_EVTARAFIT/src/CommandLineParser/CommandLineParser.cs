@@ -70,9 +70,8 @@ namespace CommandLineParser {
       public static string[] SplitHonoringQuotes(string args) {
          // Each match is either a run of characters with no whitespace or quote, or a quoted span
          // whose quotes are dropped; an empty pair "" yields an empty argument.
-         string[] arg_array = (from Match m in Regex.Matches(args, @"(?<match>[^\s""]+)|""(?<match>[^""]*)""")
-                               select m.Groups["match"].Value).ToArray();
-         return arg_array;
+         return (from Match m in Regex.Matches(args, @"(?<match>[^\s""]+)|""(?<match>[^""]*)""")
+                 select m.Groups["match"].Value).ToArray();
       }
 
       /// <summary>
@@ -167,8 +166,7 @@ namespace CommandLineParser {
       private Boolean IsOption(String s) {
          // A lone dash or slash is not an option, so it is kept as a parameter or option argument;
          // negative numbers such as -5 count as options.
-         Boolean is_option = s != null && s.Length > 1 && (s[0] == '-' || s[0] == '/');
-         return is_option;
+         return s != null && s.Length > 1 && (s[0] == '-' || s[0] == '/');
       }
 
       /// <summary>

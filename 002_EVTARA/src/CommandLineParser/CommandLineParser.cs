@@ -52,7 +52,7 @@ namespace CommandLineParser
 			// empty token. A quote inside a run ends that token.
 			var parsedArgs = from Match m in Regex.Matches(args, "(?<match>[^\\s\"]+)|\"(?<match>[^\"]*)\"")
 							 select m.Groups["match"].Value;
-			return parsedArgs.ToList().ToArray();
+			return parsedArgs.ToArray();
 		}
 
 		public static string[] ResplitHonoringQuotes(string[] args)

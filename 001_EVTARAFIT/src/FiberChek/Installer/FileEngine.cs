@@ -156,10 +156,8 @@ namespace EVTARA.FIT.FiberChek.Installer {
             }
          }
 
-         var result = (from f in neededFiles
-                       select f.Name).ToList();
-
-         return result;
+         return (from f in neededFiles
+                 select f.Name).ToList();
       }
 
       void DeleteUnneededFiles(IList<FileInfoX> installationFiles) {

@@ -55,8 +55,7 @@ namespace EVTARA.FIT.FiberChek.Installer {
             using (var s = typeof(Program).Assembly.GetManifestResourceStream(typeof(Program), "Resources.log4net.dll")) {
                var data = new byte[s.Length];
                s.Read(data, 0, data.Length);
-               var a = Assembly.Load(data);
-               return a;
+               return Assembly.Load(data);
             }
          }
          return null;
@@ -149,7 +148,7 @@ namespace EVTARA.FIT.FiberChek.Installer {
 
          hierarchy.Root.AddAppender(traceAppender);
 
-         var consoleAppender = new ConsoleAppender(); ;
+         var consoleAppender = new ConsoleAppender();
          consoleAppender.Layout = layout;
          consoleAppender.ActivateOptions();
 
