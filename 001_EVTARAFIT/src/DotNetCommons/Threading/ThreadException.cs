@@ -7,7 +7,7 @@ namespace EVTARA.FIT.DotNetCommons.Threading {
    /// </summary>
    public class ThreadException : Exception {
 
-      #region Public Properties
+      #region Constructors
 
       /// <summary>
       /// Initializes a new instance of the ThreadException class.
